@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace V17Gui;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,77 @@
+using System.Windows;
+
+namespace V17Gui;
+
+public partial class MainWindow : Window
+{
+    public static MainWindow? Inst { get; private set; }
+    private readonly ApiClient _api = new();
+    private AppVm VM => AppVm.Inst;
+
+    public MainWindow()
+    {
+        Inst = this;
+        InitializeComponent();
+        DataContext = VM;
+        Timeline.Api = _api;
+        Loaded += async (_, _) => await LoadWorkspaceAsync();
+    }
+
+    /// <summary>
+    /// Keeps the current timeline while it still exists, else takes the first one; a failure to
+    /// reach the backend becomes an error entry and leaves the canvas empty.
+    /// </summary>
+    private async Task LoadWorkspaceAsync()
+    {
+        try { VM.Workspace = await _api.GetWorkspaceAsync(); }
+        catch (Exception ex) { ReportOpsError(ex, "加载工作区"); return; }
+        var keep = VM.CurrentTimelineId is { } id && VM.Workspace.Timelines.ContainsKey(id);
+        VM.CurrentTimelineId = keep ? VM.CurrentTimelineId : VM.Workspace.Timelines.Keys.FirstOrDefault();
+        Timeline.FollowPlayhead();
+    }
+
+    public List<ClipSpecDto> SnapshotForCanvas(string timelineId) =>
+        (VM.Workspace?.Timelines.GetValueOrDefault(timelineId)?.Tracks ?? new()).SelectMany(t => t.Clips)
+            .Select(c => new ClipSpecDto { Id = c.Id, TrackId = c.TrackId, TlStart = c.TlStart, TlDur = c.TlDur, SrcStart = c.SrcStart, Speed = c.Speed })
+            .ToList();
+
+    /// <summary>
+    /// Sends the op. On failure the timeline's clips go back to the snapshot, track included, and
+    /// the exception goes on to the caller; on success the op is logged and the workspace reloaded.
+    /// </summary>
+    public async Task CommitCanvasAsync(string timelineId, List<ClipSpecDto> before, Operation op, string label)
+    {
+        try { await _api.ApplyOpsAsync(new[] { op }); }
+        catch
+        {
+            RestoreClips(timelineId, before);
+            VM.Refresh();
+            throw;
+        }
+        VM.Chat.Add(new ChatItemVm { Role = "applied", Text = label, OpLines = new() { OpLine(op) } });
+        await LoadWorkspaceAsync();
+    }
+
+    private void RestoreClips(string timelineId, List<ClipSpecDto> before)
+    {
+        if (VM.Workspace?.Timelines.GetValueOrDefault(timelineId) is not { } tl) return;
+        foreach (var track in tl.Tracks)
+            foreach (var c in track.Clips.ToList())
+            {
+                if (before.Find(s => s.Id == c.Id) is not { } s) continue;
+                (c.TrackId, c.TlStart, c.TlDur, c.SrcStart, c.Speed) = (s.TrackId, s.TlStart, s.TlDur, s.SrcStart, s.Speed);
+                if (s.TrackId == track.Id || tl.Tracks.Find(t => t.Id == s.TrackId) is not { } home) continue;
+                track.Clips.Remove(c);
+                home.Clips.Add(c);
+            }
+    }
+
+    private static string OpLine(Operation op) =>
+        $"{op.Type} {op.ClipId} @ {op.Start:0.###}s"
+        + (op.TrackId is null ? "" : $" → {op.TrackId}")
+        + (op.Dur is null ? "" : $" 时长 {op.Dur:0.###}s")
+        + (op.SrcStart is null ? "" : $" 源 {op.SrcStart:0.###}s");
+
+    public static void ReportOpsError(Exception ex, string label) =>
+        AppVm.Inst.Chat.Add(new ChatItemVm { Role = "error", Text = $"{label}失败：{ex.Message}" });
+}
