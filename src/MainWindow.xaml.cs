@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 
 namespace V17Gui;
 
@@ -14,6 +15,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = VM;
         Timeline.Api = _api;
+        VM.ViewChanged += ShowGroupStats;
         Loaded += async (_, _) => await LoadWorkspaceAsync();
     }
 
@@ -25,9 +27,43 @@ public partial class MainWindow : Window
     {
         try { VM.Workspace = await _api.GetWorkspaceAsync(); }
         catch (Exception ex) { ReportOpsError(ex, "加载工作区"); return; }
-        var keep = VM.CurrentTimelineId is { } id && VM.Workspace.Timelines.ContainsKey(id);
-        VM.CurrentTimelineId = keep ? VM.CurrentTimelineId : VM.Workspace.Timelines.Keys.FirstOrDefault();
+        var ws = VM.Workspace;
+        TimelineList.ItemsSource = ws.Timelines.Values.Select(t => new TimelineItemVm(t, EveryAsset(ws, t, a => a.Indexed), EveryAsset(ws, t, a => a.Proxied))).ToList();
+        GroupList.ItemsSource = ws.Groups.Values.Select(g => new GroupItemVm(g)).ToList();
+        var keep = VM.CurrentTimelineId is { } id && ws.Timelines.ContainsKey(id);
+        VM.CurrentTimelineId = keep ? VM.CurrentTimelineId : ws.Timelines.Keys.FirstOrDefault();
         Timeline.FollowPlayhead();
+    }
+
+    /// <summary>A timeline is indexed, or proxied, when every media asset that its clips use is.</summary>
+    private static bool EveryAsset(WorkspaceDto ws, TimelineDto tl, Func<MediaAssetDto, bool> flag) =>
+        tl.Tracks.SelectMany(t => t.Clips).Select(c => ws.Media.GetValueOrDefault(c.SourceId)).OfType<MediaAssetDto>().All(flag);
+
+    private void OnTimelineChosen(object sender, SelectionChangedEventArgs e)
+    {
+        if (TimelineList.SelectedItem is not TimelineItemVm t) return;
+        GroupList.SelectedItem = null;
+        VM.CurrentGroupId = null;
+        VM.CurrentTimelineId = t.Id;
+    }
+
+    private void OnGroupChosen(object sender, SelectionChangedEventArgs e)
+    {
+        if (GroupList.SelectedItem is not GroupItemVm g) return;
+        TimelineList.SelectedItem = null;
+        VM.CurrentGroupId = g.Id;
+    }
+
+    private void OnZoomOut(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1 / 1.2);
+    private void OnZoomIn(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1.2);
+    private void OnFit(object sender, RoutedEventArgs e) => Timeline.FitTimeline(VM.ViewDurationSec());
+    private void OnResetZoom(object sender, RoutedEventArgs e) => Timeline.ResetZoom();
+
+    /// <summary>In group view the status line also shows the group's rows and markers.</summary>
+    private void ShowGroupStats()
+    {
+        var (markers, rows) = VM.GroupStats();
+        GroupStatsText.Text = VM.CurrentGroupId is { } id && VM.Workspace?.Groups.ContainsKey(id) == true ? $"{rows} 行 · {markers} 标记" : "";
     }
 
     public List<ClipSpecDto> SnapshotForCanvas(string timelineId) =>
