@@ -18,7 +18,7 @@ public class ApiClient
 
     public async Task<WorkspaceDto> GetWorkspaceAsync() => (await GetJsonAsync<WorkspaceDto>("/api/workspace"))!;
 
-    public async Task ApplyOpsAsync(IEnumerable<Operation> ops) => await Check(await _http.PostAsJsonAsync(_base + "/api/ops", ops, Json));
+    public Task ApplyOpsAsync(IEnumerable<Operation> ops) => PostAsync("/api/ops", ops);
 
     public string StripUrl(string sourceId, double startSec, double intervalSec, int count, int w, int h) =>
         string.Create(CultureInfo.InvariantCulture, $"{_base}/api/media/{Uri.EscapeDataString(sourceId)}/strip?start={startSec}&interval={intervalSec}&count={count}&w={w}&h={h}");
@@ -26,6 +26,10 @@ public class ApiClient
     public async Task<byte[]> GetBytesAsync(string url) => await (await Check(await _http.GetAsync(url))).Content.ReadAsByteArrayAsync();
 
     public Task<float[][]?> GetWaveformAsync(string assetId) => GetJsonAsync<float[][]>($"/api/media/{Uri.EscapeDataString(assetId)}/waveform");
+
+    public async Task<TimelineDto> ImportAsync(string dir) => (await (await PostAsync("/api/import", new { dir })).Content.ReadFromJsonAsync<TimelineDto>(Json))!;
+
+    private async Task<HttpResponseMessage> PostAsync(string path, object body) => await Check(await _http.PostAsJsonAsync(_base + path, body, Json));
 
     private async Task<T?> GetJsonAsync<T>(string path) => await (await Check(await _http.GetAsync(_base + path))).Content.ReadFromJsonAsync<T>(Json);
 

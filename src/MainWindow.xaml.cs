@@ -54,6 +54,21 @@ public partial class MainWindow : Window
         VM.CurrentGroupId = g.Id;
     }
 
+    private async void OnImport(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFolderDialog();
+        if (dialog.ShowDialog(this) != true) return;
+        try
+        {
+            var tl = await _api.ImportAsync(dialog.FolderName);
+            await LoadWorkspaceAsync();
+            VM.CurrentGroupId = null;
+            VM.CurrentTimelineId = tl.Id;
+            Timeline.FitTimeline(VM.ViewDurationSec());
+        }
+        catch (Exception ex) { ReportOpsError(ex, "导入目录"); }
+    }
+
     private void OnZoomOut(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1 / 1.2);
     private void OnZoomIn(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1.2);
     private void OnFit(object sender, RoutedEventArgs e) => Timeline.FitTimeline(VM.ViewDurationSec());

@@ -55,7 +55,59 @@ app.MapGet("/api/media/{id}/waveform", async (string id) =>
     return Results.Json(buckets);
 });
 
+// Every file of the folder that ffprobe reads becomes a media asset, and all of them stand end to
+// end, in name order, on one new timeline: a video clip for a picture, an audio clip for sound,
+// linked both ways when a file has both.
+app.MapPost("/api/import", async (JsonObject body) =>
+{
+    var dir = (string?)body["dir"] ?? "";
+    var files = Directory.Exists(dir) ? Directory.GetFiles(dir).Order(StringComparer.Ordinal).ToList() : new();
+    var key = Guid.NewGuid().ToString("N")[..8];
+    var (videoTrack, audioTrack) = (new JsonArray(), new JsonArray());
+    var media = new List<JsonObject>();
+    double? fps = null;
+    long cursor = 0;
+    foreach (var file in files)
+    {
+        var (ok, json, _) = await Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type,width,height,r_frame_rate:format=duration", "-of", "json", file);
+        if (!ok || JsonNode.Parse(json) is not { } probe) continue;
+        var streams = probe["streams"]?.AsArray().Select(s => s!.AsObject()).ToList() ?? new();
+        var video = streams.Find(s => (string?)s["codec_type"] == "video");
+        var hasAudio = streams.Any(s => (string?)s["codec_type"] == "audio");
+        if (video is null && !hasAudio) continue;
+        var dur = (long)Math.Round(double.Parse((string?)probe["format"]?["duration"] ?? "0", CultureInfo.InvariantCulture) * Tps);
+        var id = $"m-{key}-{media.Count}";
+        media.Add(new JsonObject { ["id"] = id, ["path"] = Path.GetFullPath(file), ["width"] = (int?)video?["width"] ?? 0, ["height"] = (int?)video?["height"] ?? 0, ["duration"] = dur, ["indexed"] = false, ["proxied"] = false });
+        if (video is not null && fps is null && ((string?)video["r_frame_rate"])?.Split('/') is [var num, var den] && double.Parse(den) > 0)
+            fps = double.Parse(num) / double.Parse(den);
+        var label = Path.GetFileName(file);
+        if (video is not null) videoTrack.Add(Clip($"{id}-v", $"{key}-v", "video", label, id, cursor, dur, hasAudio ? $"{id}-a" : ""));
+        if (hasAudio) audioTrack.Add(Clip($"{id}-a", $"{key}-a", "audio", label, id, cursor, dur, video is not null ? $"{id}-v" : ""));
+        cursor += dur;
+    }
+    if (media.Count == 0) return Results.Text($"no media in folder: {dir}", statusCode: 400);
+    var tl = new JsonObject
+    {
+        ["id"] = $"tl-{key}", ["name"] = Path.GetFileName(Path.TrimEndingDirectorySeparator(dir)), ["fps"] = fps ?? 30, ["duration"] = cursor,
+        ["tracks"] = new JsonArray(
+            new JsonObject { ["id"] = $"{key}-v", ["kind"] = "video", ["name"] = "V1", ["clips"] = videoTrack },
+            new JsonObject { ["id"] = $"{key}-a", ["kind"] = "audio", ["name"] = "A1", ["clips"] = audioTrack }),
+    };
+    lock (gate)
+    {
+        foreach (var m in media) ws["media"]![(string)m["id"]!] = m;
+        ws["timelines"]![$"tl-{key}"] = tl;
+        return Results.Text(tl.ToJsonString(), "application/json");
+    }
+});
+
 app.Run();
+
+static JsonObject Clip(string id, string trackId, string kind, string label, string sourceId, long start, long dur, string linkId) => new()
+{
+    ["id"] = id, ["trackId"] = trackId, ["kind"] = kind, ["label"] = label, ["sourceId"] = sourceId,
+    ["tlStart"] = start, ["tlDur"] = dur, ["srcStart"] = 0, ["speed"] = 1, ["linkId"] = linkId,
+};
 
 string? MediaPath(string id)
 {
