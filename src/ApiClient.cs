@@ -29,6 +29,8 @@ public class ApiClient
 
     public async Task<TimelineDto> ImportAsync(string dir) => (await (await PostAsync("/api/import", new { dir })).Content.ReadFromJsonAsync<TimelineDto>(Json))!;
 
+    public Task CreateTaskAsync(string name, string description) => PostAsync("/api/tasks", new { name, description });
+
     private async Task<HttpResponseMessage> PostAsync(string path, object body) => await Check(await _http.PostAsJsonAsync(_base + path, body, Json));
 
     private async Task<T?> GetJsonAsync<T>(string path) => await (await Check(await _http.GetAsync(_base + path))).Content.ReadFromJsonAsync<T>(Json);

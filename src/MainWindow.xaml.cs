@@ -69,6 +69,18 @@ public partial class MainWindow : Window
         catch (Exception ex) { ReportOpsError(ex, "导入目录"); }
     }
 
+    private async void OnNewTask(object sender, RoutedEventArgs e)
+    {
+        var dialog = new TaskWindow { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        try
+        {
+            await _api.CreateTaskAsync(dialog.Name, dialog.Description);
+            VM.Chat.Add(new ChatItemVm { Role = "user", Text = dialog.Name + "\n" + dialog.Description });
+        }
+        catch (Exception ex) { ReportOpsError(ex, "新建任务"); }
+    }
+
     private void OnZoomOut(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1 / 1.2);
     private void OnZoomIn(object sender, RoutedEventArgs e) => Timeline.ZoomAtCenter(1.2);
     private void OnFit(object sender, RoutedEventArgs e) => Timeline.FitTimeline(VM.ViewDurationSec());

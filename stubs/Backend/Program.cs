@@ -9,6 +9,7 @@ const double Tps = 120000;
 var app = WebApplication.CreateBuilder(args).Build();
 var ws = JsonNode.Parse(File.ReadAllText(app.Configuration["workspace"] ?? Path.Combine(AppContext.BaseDirectory, "workspace.json")))!.AsObject();
 var gate = new object();
+var tasks = new Dictionary<string, JsonObject>();
 
 app.MapGet("/api/workspace", () =>
 {
@@ -98,6 +99,16 @@ app.MapPost("/api/import", async (JsonObject body) =>
         foreach (var m in media) ws["media"]![(string)m["id"]!] = m;
         ws["timelines"]![$"tl-{key}"] = tl;
         return Results.Text(tl.ToJsonString(), "application/json");
+    }
+});
+
+app.MapPost("/api/tasks", (JsonObject task) =>
+{
+    lock (gate)
+    {
+        var id = $"task-{tasks.Count + 1}";
+        tasks[id] = task;
+        return Results.Json(new { id });
     }
 });
 

@@ -53,4 +53,7 @@ public class ApiClientTests
             _api.ApplyOpsAsync(new[] { new Operation { Type = "clip.move", TimelineId = "tl-main", ClipId = "nope", Start = 1 } }));
         Assert.Equal("unknown clip: nope", ex.Message);
     }
+
+    [Fact]
+    public Task CreateTask_reaches_the_route() => _api.CreateTaskAsync("粗剪", "把采访剪到三分钟");
 }
