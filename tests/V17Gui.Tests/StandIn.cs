@@ -38,16 +38,14 @@ public sealed class StandIn : IDisposable
     }
 
     /// <summary>Runs Debian's ffmpeg in the stand-in's folder to make a test file.</summary>
-    public string Ffmpeg(string name, params string[] args)
+    public void Ffmpeg(string name, params string[] args)
     {
-        var path = Path.Combine(Dir, name);
         var psi = new ProcessStartInfo("ffmpeg") { ArgumentList = { "-y", "-v", "error" } };
         foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.ArgumentList.Add(path);
+        psi.ArgumentList.Add(Path.Combine(Dir, name));
         using var p = Process.Start(psi)!;
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
-        return path;
     }
 
     public void Dispose()
