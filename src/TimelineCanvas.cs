@@ -183,14 +183,17 @@ public partial class TimelineCanvas : FrameworkElement
     }
     /// <summary>
     /// Yields clips from every track of the timeline, not just the clip's own, so snapping also
-    /// lines up with edges on other tracks. Yields nothing when the timeline is not found.
+    /// lines up with edges on other tracks. A linked partner that the drag mirrors is left out, as
+    /// its edges only repeat the clip's last preview. Yields nothing when the timeline is not found.
     /// </summary>
     private IEnumerable<ClipDto> Siblings(ClipVm c)
     {
         var tl = TlOf(c); if (tl == null) yield break;
+        // Same rule as SyncLinkedPreview: moves always mirror, trims only from video to audio.
+        bool mirrored = _dragLink != null && (_drag == DragMode.MoveClip || c.Kind == "video" && _dragLink.Kind == "audio");
         foreach (var tr in tl.Tracks)
             foreach (var x in tr.Clips)
-                if (x.Id != c.Id) yield return x;
+                if (x.Id != c.Id && !(mirrored && x.Id == _dragLink!.Id)) yield return x;
     }
     /// <summary>
     /// Both edges of the moving clip are tried against every sibling edge, the playhead and zero.
@@ -1122,7 +1125,7 @@ public partial class TimelineCanvas : FrameworkElement
 
     private async void OnMouseUp(object sender, MouseButtonEventArgs e)
     {
-        // Read into locals; the fields are only cleared by ReleaseDrag after the awaited commit.
+        // Read into locals; a commit clears the fields with ReleaseDrag before it awaits.
         var mode = _drag; var clip = _dragClip;
         // Only an activated move or trim onto a valid row is sent.
         bool commit = _dragActivated && !_dropInvalid
@@ -1150,14 +1153,19 @@ public partial class TimelineCanvas : FrameworkElement
                 if (!clip.IsMarker)
                     op.SrcStart = Ticks.Sec(clip.Dto.SrcStart);
             }
+            // Released before the commit is awaited, so moves made meanwhile leave the preview alone.
+            var before = _beforeCanvas;
+            _beforeCanvas = null;
+            ReleaseDrag();
             try
             {
-                if (MainWindow.Inst is not null && _beforeCanvas is not null)
-                    await MainWindow.Inst.CommitCanvasAsync(clip.TimelineId, _beforeCanvas, op, mode == DragMode.MoveClip ? "移动" : "修剪");
+                if (MainWindow.Inst is not null && before is not null)
+                    await MainWindow.Inst.CommitCanvasAsync(clip.TimelineId, before, op, mode == DragMode.MoveClip ? "移动" : "修剪");
                 else
                     await Api!.ApplyOpsAsync(new[] { op });
             }
             catch (Exception ex) { MainWindow.ReportOpsError(ex, mode == DragMode.MoveClip ? "移动" : "修剪"); }
+            return;
         }
         // Uncommitted drags, including plain clicks and red drops, go back to their original
         // placement.
