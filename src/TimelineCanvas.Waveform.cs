@@ -36,11 +36,11 @@ public partial class TimelineCanvas
             // s, which is bucket 300.
             int idx = (int)Math.Floor((Ticks.Sec(c.SrcStart) + o * speed) * 50);
             if (idx < 0 || idx >= buckets.Length) continue;
-            var cmm = buckets[idx];
-            if (cmm is null || cmm.Length < 2) continue;
+            var minMax = buckets[idx];
+            if (minMax is null || minMax.Length < 2) continue;
             // [min, max] pairs: max -> upper half, min -> lower half.
-            double yTop = cy - Math.Clamp(cmm[1], 0f, 1f) * hh;
-            double yBot = cy - Math.Clamp(cmm[0], -1f, 0f) * hh;
+            double yTop = cy - Math.Clamp(minMax[1], 0f, 1f) * hh;
+            double yBot = cy - Math.Clamp(minMax[0], -1f, 0f) * hh;
             // Keep at least 1 px so silence still shows.
             if (yBot - yTop < 1) yBot = yTop + 1;
             dc.DrawLine(pen, new Point(x, yTop), new Point(x, yBot));

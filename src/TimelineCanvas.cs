@@ -66,7 +66,7 @@ public partial class TimelineCanvas : FrameworkElement
         ClipToBounds = true;
         SnapsToDevicePixels = true;
         Focusable = true;
-        Loaded += (_, _) => HookThumbSignals();
+        Loaded += (_, _) => RepaintWhenWorkspaceLoaded();
         // Polls every 220 ms for the whole life of the canvas, so missing strips keep being
         // requested after scrolling or zooming.
         _thumbTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(220) };
@@ -367,7 +367,7 @@ public partial class TimelineCanvas : FrameworkElement
         }
         return start;
     }
-    private void HookThumbSignals()
+    private void RepaintWhenWorkspaceLoaded()
     {
         if (VM.Workspace != null)
         {
@@ -601,7 +601,7 @@ public partial class TimelineCanvas : FrameworkElement
                 // this row.
                 tops.Add((c, rect));
 
-                Brush fill; SolidColorBrush? api;
+                Brush fill; SolidColorBrush? ownColor;
                 switch (c.Kind)
                 {
                     case "audio": fill = ClipColors.Audio(); break;
@@ -610,9 +610,9 @@ public partial class TimelineCanvas : FrameworkElement
                     default: fill = ClipColors.Video(); break;
                 }
                 // video clip tinted by its own colour when one is set
-                api = ClipColors.Parse(c.Dto.Color);
+                ownColor = ClipColors.Parse(c.Dto.Color);
                 // Only video clips take their own colour; other kinds keep the kind colour.
-                if (api != null && c.Kind == "video") fill = api;
+                if (ownColor != null && c.Kind == "video") fill = ownColor;
                 dc.DrawRoundedRectangle(fill, _pBorder, rect, 3, 3);
                 if (c.Kind == "mock")
                     dc.DrawRoundedRectangle(null, _pDashMock, rect, 3, 3);
@@ -636,17 +636,17 @@ public partial class TimelineCanvas : FrameworkElement
             {
                 foreach (var m in row.MarkerOverlays)
                 {
-                    double ml = TimeToX(m.StartSec);
-                    double mr2 = TimeToX(m.StartSec + m.DurSec);
-                    if (mr2 < HeaderW || ml > wpx) continue;
-                    double mxx = Math.Max(ml, HeaderW), mrr = Math.Min(mr2, wpx);
-                    var rect = new Rect(mxx, ry + 2, Math.Max(mrr - mxx, 3), row.Height - 4);
+                    double leftEdge = TimeToX(m.StartSec);
+                    double rightEdge = TimeToX(m.StartSec + m.DurSec);
+                    if (rightEdge < HeaderW || leftEdge > wpx) continue;
+                    double cx = Math.Max(leftEdge, HeaderW), cr = Math.Min(rightEdge, wpx);
+                    var rect = new Rect(cx, ry + 2, Math.Max(cr - cx, 3), row.Height - 4);
                     var col = ClipColors.Parse(m.Dto.Color) ?? ClipColors.Marker();
                     // A translucent copy, so the clips beneath stay visible.
                     var fill = new SolidColorBrush(col.Color) { Opacity = 0.45 };
                     fill.Freeze();
                     dc.DrawRoundedRectangle(fill, null, rect, 3, 3);
-                    if (rect.Width > 26) DrawText(dc, m.Label, mxx + 4, ry + 5, _bMarkerText, 11);
+                    if (rect.Width > 26) DrawText(dc, m.Label, cx + 4, ry + 5, _bMarkerText, 11);
                     tops.Add((m, rect));
                 }
             }
@@ -654,15 +654,15 @@ public partial class TimelineCanvas : FrameworkElement
             {
                 foreach (var c in row.Clips)
                 {
-                    double ml = TimeToX(c.StartSec);
-                    double mr2 = TimeToX(c.StartSec + mk_DurSafe(c));
-                    if (mr2 < HeaderW || ml > wpx) continue;
-                    double mxx = Math.Max(ml, HeaderW), mrr = mr2;
+                    double leftEdge = TimeToX(c.StartSec);
+                    double rightEdge = TimeToX(c.StartSec + c.DurSec);
+                    if (rightEdge < HeaderW || leftEdge > wpx) continue;
+                    double cx = Math.Max(leftEdge, HeaderW), cr = rightEdge;
                     // Markers are at least 3 px wide so zero-length markers remain visible.
-                    var rect = new Rect(mxx, ry + 3, Math.Max(mrr - mxx, 3), row.Height - 6);
+                    var rect = new Rect(cx, ry + 3, Math.Max(cr - cx, 3), row.Height - 6);
                     var fill = ClipColors.Parse(c.Dto.Color) ?? ClipColors.Marker();
                     dc.DrawRoundedRectangle(fill, null, rect, 3, 3);
-                    if (rect.Width > 26) DrawText(dc, c.Label, mxx + 4, ry + 7, _bMarkerText, 11);
+                    if (rect.Width > 26) DrawText(dc, c.Label, cx + 4, ry + 7, _bMarkerText, 11);
                     tops.Add((c, rect));
                 }
             }
@@ -727,8 +727,6 @@ public partial class TimelineCanvas : FrameworkElement
         dc.DrawLine(_pBorder, new Point(HeaderW, 0), new Point(HeaderW, hpx));
         dc.DrawLine(_pBorder, new Point(0, RulerH), new Point(wpx, RulerH));
     }
-
-    private static double mk_DurSafe(ClipVm c) => c.DurSec;
 
     /// <summary>
     /// Picks the smallest step that spans at least 60 px, or else one hour. At 100 px/s that is 1
