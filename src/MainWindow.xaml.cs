@@ -75,8 +75,8 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog() != true) return;
         try
         {
-            await _api.CreateTaskAsync(dialog.Name, dialog.Description);
-            VM.Chat.Add(new ChatItemVm { Role = "user", Text = dialog.Name + "\n" + dialog.Description });
+            await _api.CreateTaskAsync(dialog.TaskName, dialog.Description);
+            VM.Chat.Add(new ChatItemVm { Role = "user", Text = dialog.TaskName + "\n" + dialog.Description });
         }
         catch (Exception ex) { ReportOpsError(ex, "新建任务"); }
     }

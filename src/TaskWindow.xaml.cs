@@ -10,13 +10,13 @@ public partial class TaskWindow : Window
         Loaded += (_, _) => TxtName.Focus();
     }
 
-    public string Name => TxtName.Text.Trim();
+    public string TaskName => TxtName.Text.Trim();
     public string Description => TxtDesc.Text.Trim();
 
     private void OnOk(object sender, RoutedEventArgs e)
     {
-        // Name is trimmed, so whitespace-only input is refused here.
-        if (Name.Length == 0)
+        // TaskName is trimmed, so whitespace-only input is refused here.
+        if (TaskName.Length == 0)
         {
             MessageBox.Show("先填写任务名称", "V17人机合一剪辑提效");
             return;
