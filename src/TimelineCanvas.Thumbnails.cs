@@ -145,7 +145,7 @@ public partial class TimelineCanvas
                     if (_stripQueue.Count == 0) { _stripWorkerRunning = false; break; }
                     job = _stripQueue[0];
                     _stripQueue.RemoveAt(0);
-                    _stripQueued.Remove(job!.Token);
+                    _stripQueued.Remove(job.Token);
                     // Skip if a newer thumbnail request for this same source already
                     // superseded it so we never download the older slice.
                     if (_stripLatest.GetValueOrDefault(job.SourceId) != job.Token) continue;

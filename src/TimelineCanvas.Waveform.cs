@@ -70,7 +70,7 @@ public partial class TimelineCanvas
         {
             // A failed or empty load stores nothing, so the next paint requests it again.
             _waveBusy.Remove(assetId);
-            Dispatcher.BeginInvoke(InvalidateVisual);
+            _ = Dispatcher.BeginInvoke(InvalidateVisual);
         }
     }
 }

@@ -160,8 +160,7 @@ public partial class TimelineCanvas : FrameworkElement
         var w = VM.Workspace;
         string? tlId = VM.CurrentTimelineId;
         if (w == null || tlId == null) return false;
-        TimelineDto? tl = null;
-        if (w.Timelines.TryGetValue(tlId, out var t2)) tl = t2;
+        w.Timelines.TryGetValue(tlId, out var tl);
         var main = tl?.Tracks.LastOrDefault(t => t.Kind == "video");
         return main is not null && main.Id == row.TrackId;
     }
@@ -457,7 +456,7 @@ public partial class TimelineCanvas : FrameworkElement
     /// Workspace snapshot taken at press. When it is present, the commit goes through
     /// CommitCanvasAsync with it; otherwise it goes straight to ApplyOpsAsync.
     /// </summary>
-    private System.Collections.Generic.List<ClipSpecDto>? _beforeCanvas;
+    private List<ClipSpecDto>? _beforeCanvas;
 
     /// <summary>Cancel an in-progress drag and restore the dragged clip's original placement.</summary>
     public void CancelDrag()
@@ -757,8 +756,7 @@ public partial class TimelineCanvas : FrameworkElement
     private void DrawFilmstrip(DrawingContext dc, ClipVm c, Rect rect)
     {
         var w = VM.Workspace;
-        MediaAssetDto asset;
-        if (w is null || !w.Media.TryGetValue(c.SourceId, out asset!)) return;
+        if (w is null || !w.Media.TryGetValue(c.SourceId, out var asset)) return;
         double pxps = Math.Max(VM.PxPerSec, 0.001);
         double clipLeft = TimeToX(c.StartSec);
         // Tile width follows the source aspect (row height * ar, clamped to 24..200px);
@@ -856,8 +854,7 @@ public partial class TimelineCanvas : FrameworkElement
             foreach (var c in row.Clips)
             {
                 if (c.Kind != "video") continue;
-                MediaAssetDto asset;
-                if (!VM.Workspace.Media.TryGetValue(c.SourceId, out asset!)) continue;
+                if (!VM.Workspace.Media.TryGetValue(c.SourceId, out var asset)) continue;
                 // thumbW here holds the snapped time step in seconds.
                 double thumbW = SnapThumbStep(Math.Clamp(Math.Max(1, row.Height - 4) * AssetAspect(asset), 24, 200) / Math.Max(VM.PxPerSec, 0.001));
                 if (thumbW <= 0) continue;
