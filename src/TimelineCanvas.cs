@@ -527,7 +527,7 @@ public partial class TimelineCanvas : FrameworkElement
     private double TimeToX(double sec) => HeaderW + (sec - _hOffsetSec) * VM.PxPerSec;
     private double XToTime(double x) => _hOffsetSec + (x - HeaderW) / Math.Max(VM.PxPerSec, 0.001);
 
-    // thumb 编号变化(缩放或偏移都偏心)→ 立即失效旧的条带/图像
+    // Zoom and pan bump the thumb epoch, so strip results requested before are dropped.
     private void BumpThumbEpoch() { _thumbEpoch++; }
 
     // ----------------- render -----------------
@@ -855,16 +855,15 @@ public partial class TimelineCanvas : FrameworkElement
             {
                 if (c.Kind != "video") continue;
                 if (!VM.Workspace.Media.TryGetValue(c.SourceId, out var asset)) continue;
-                // thumbW here holds the snapped time step in seconds.
-                double thumbW = SnapThumbStep(Math.Clamp(Math.Max(1, row.Height - 4) * AssetAspect(asset), 24, 200) / Math.Max(VM.PxPerSec, 0.001));
-                if (thumbW <= 0) continue;
-                int firstIndex = Math.Max(0, (int)Math.Floor((xStart - c.StartSec) / thumbW));
+                double stepSec = SnapThumbStep(Math.Clamp(Math.Max(1, row.Height - 4) * AssetAspect(asset), 24, 200) / Math.Max(VM.PxPerSec, 0.001));
+                if (stepSec <= 0) continue;
+                int firstIndex = Math.Max(0, (int)Math.Floor((xStart - c.StartSec) / stepSec));
                 // Covers the whole visible time span plus two tiles, capped at StripCap.
-                int count = Math.Min(StripCap, (int)Math.Ceiling((xEnd - xStart) / thumbW) + 2);
+                int count = Math.Min(StripCap, (int)Math.Ceiling((xEnd - xStart) / stepSec) + 2);
                 if (count <= 0) continue;
                 double speed = c.Dto.Speed > 0 ? c.Dto.Speed : 1.0;
-                if (FindStrip(c, asset, firstIndex, count, thumbW, speed) is null)
-                    EnsureStrip(c, asset, firstIndex, count, thumbW, speed);
+                if (FindStrip(c, asset, firstIndex, count, stepSec, speed) is null)
+                    EnsureStrip(c, asset, firstIndex, count, stepSec, speed);
             }
         }
     }
