@@ -1163,10 +1163,7 @@ public partial class TimelineCanvas : FrameworkElement
         }
         // Uncommitted drags, including plain clicks and red drops, go back to their original
         // placement.
-        if (!commit && clip != null)
-            RestoreDragPreview();
-        _beforeCanvas = null;
-        ReleaseDrag();
+        CancelDrag();
     }
     private void OnWheel(object sender, MouseWheelEventArgs e)
     {
